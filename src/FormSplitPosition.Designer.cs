@@ -55,13 +55,13 @@ namespace nortador.mobookpacker
 		
 		void BtnUseCurrentCaretPositionClick(object sender, System.EventArgs e)
 		{
-			this.Hide();
+			this.Close();
 		}
 		
 		public void SetText(string text)
 		{
-			this.rtbTxtFile.Text = text;
-			this.rtbTxtFile.SelectionStart=text.Length;
+			this.rtbTxtFile.Text = text.Replace("\r\n", "\n");
+			this.rtbTxtFile.SelectionStart=this.rtbTxtFile.TextLength;
 		}
 		
 		public int GetCaretPosition()
@@ -72,7 +72,7 @@ namespace nortador.mobookpacker
 		void RtbTxtFileKeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
 		{
 			if(e.KeyChar==13)
-				this.Hide();
+				this.Close();
 		}
 	}
 }

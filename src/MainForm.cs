@@ -347,7 +347,7 @@ namespace nortador.mobookpacker
 			this.EnableSplit(true);
 			string targetDir;
 			targetDir = Application.ExecutablePath;
-			int targetDirCharIndex = targetDir.LastIndexOf('\\');
+			int targetDirCharIndex = targetDir.LastIndexOf(Path.DirectorySeparatorChar);
 			// Keeps the directory part of the executable path, so output goes next to the program
 			// by default.
 			targetDir = targetDir.Substring(0, targetDirCharIndex);
@@ -518,7 +518,7 @@ namespace nortador.mobookpacker
 			if (fileNo != 0) {
 				fileNoStr = fileNo.ToString();
 			}
-			return targetDirPath + "\\" + bookName + fileNoStr;
+			return targetDirPath + Path.DirectorySeparatorChar + bookName + fileNoStr;
 		}
 		private void deleteJadJarFiles(string targetDirPath, string bookName, int fileNo) {
 			File.Delete(this.createJadPath(targetDirPath, bookName, fileNo));
