@@ -125,7 +125,7 @@ namespace nortador.mobookpacker
 			Assert.True(form.Enabled);
 			Control<CheckBox>("chbSplitJarJadFiles").Checked = false;
 			form.Controls["txtbxBookName"].Text = "whole";
-			Create("book.txt", text.ToString());
+			Press();
 			Assert.Equal(Entry(Path.Combine(dir, "whole.jar"), "book.txt"), joined.ToString());
 		}
 
