@@ -533,33 +533,33 @@ namespace nortador.mobookpacker
 			string jarPath = this.createJarPath(targetDirPath, bookName, jarNo);
 			string jadPath = this.createJadPath(targetDirPath, bookName, jarNo);
 			
-			FileStream msJarFile = new FileStream(jarPath, FileMode.Create);
-			BufferedStream bsAppFile = new BufferedStream(msJarFile);
+			FileStream fsAppFile = new FileStream(jarPath, FileMode.Create);
+			BufferedStream bsAppFile = new BufferedStream(fsAppFile);
 			ZipOutputStream zipOutStream = new ZipOutputStream(bsAppFile);
 			string line;
 			Assembly myAssembly = Assembly.GetExecutingAssembly();
-			Stream inManifest = myAssembly.GetManifestResourceStream("MoBook.jar");
-			ZipInputStream inManifestReader = new ZipInputStream(inManifest);
-			ZipEntry emBookManifest = inManifestReader.GetNextEntry();
-			while (emBookManifest != null) {
-				if (! emBookManifest.IsDirectory) {
-					string manifestName = emBookManifest.Name;
+			Stream inTemplateJar = myAssembly.GetManifestResourceStream("MoBook.jar");
+			ZipInputStream templateJarReader = new ZipInputStream(inTemplateJar);
+			ZipEntry emTemplate = templateJarReader.GetNextEntry();
+			while (emTemplate != null) {
+				if (! emTemplate.IsDirectory) {
+					string entryName = emTemplate.Name;
 					// Template entries may carry a ".universal" or ".nokia" suffix. The suffix is
 					// cut so the packed entry gets the plain name.
-					if (manifestName.EndsWith(".universal") || manifestName.EndsWith(".nokia")) {
-						manifestName = manifestName.Substring(0, manifestName.LastIndexOf('.'));
+					if (entryName.EndsWith(".universal") || entryName.EndsWith(".nokia")) {
+						entryName = entryName.Substring(0, entryName.LastIndexOf('.'));
 					}
-					ZipEntry emPackedBook = new ZipEntry(manifestName);
-					emPackedBook.Comment = emBookManifest.Comment;
-					emPackedBook.ExtraData = emBookManifest.ExtraData;
-					emPackedBook.CompressionMethod = emBookManifest.CompressionMethod;
-					emPackedBook.DateTime = emBookManifest.DateTime;
-					zipOutStream.PutNextEntry(emPackedBook);
+					ZipEntry emPacked = new ZipEntry(entryName);
+					emPacked.Comment = emTemplate.Comment;
+					emPacked.ExtraData = emTemplate.ExtraData;
+					emPacked.CompressionMethod = emTemplate.CompressionMethod;
+					emPacked.DateTime = emTemplate.DateTime;
+					zipOutStream.PutNextEntry(emPacked);
 					// The manifest is rewritten line by line so the MIDlet name matches this book
 					// and part number. Each line ends with LF only.
-					if (emBookManifest.Name.EndsWith("MANIFEST.MF")) {
-						BufferedStream bsLinesLength = new BufferedStream(inManifestReader);
-						StreamReader manifestReader = new StreamReader(bsLinesLength);
+					if (emTemplate.Name.EndsWith("MANIFEST.MF")) {
+						BufferedStream bsManifest = new BufferedStream(templateJarReader);
+						StreamReader manifestReader = new StreamReader(bsManifest);
 						line = manifestReader.ReadLine();
 						while (line != null) {
 							if (line.StartsWith("MIDlet-Name:")) {
@@ -579,17 +579,17 @@ namespace nortador.mobookpacker
 							line = manifestReader.ReadLine();
 						}
 					} else {
-						int ch = inManifestReader.ReadByte();
+						int ch = templateJarReader.ReadByte();
 						while (ch != -1) {
 							zipOutStream.WriteByte((byte) ch);
-							ch = inManifestReader.ReadByte();
+							ch = templateJarReader.ReadByte();
 						}
 					}
 					zipOutStream.CloseEntry();
 				}
-				emBookManifest = inManifestReader.GetNextEntry();
+				emTemplate = templateJarReader.GetNextEntry();
 			}
-			inManifestReader.Close();
+			templateJarReader.Close();
 
 			BufferedStream bufferIn;
 			int chBook;
@@ -689,8 +689,8 @@ namespace nortador.mobookpacker
 
 			// The jad is written after the jar is closed, so MIDlet-Jar-Size reads the final file
 			// length.
-			msJarFile = new FileStream(jadPath, FileMode.Create);
-			bsAppFile = new BufferedStream(msJarFile);
+			fsAppFile = new FileStream(jadPath, FileMode.Create);
+			bsAppFile = new BufferedStream(fsAppFile);
 			StreamWriter jadWriter = new StreamWriter(bsAppFile);
 			FileInfo fileInfo = new FileInfo(jarPath);
 			long jarFileLength = fileInfo.Length;
