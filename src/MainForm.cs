@@ -575,7 +575,7 @@ namespace nortador.mobookpacker
 								// 0xFF would be truncated.
 								zipOutStream.WriteByte((byte) ch[i]);
 							}
-							zipOutStream.WriteByte((byte) 0x0A);
+							zipOutStream.WriteByte(0x0A);
 							line = manifestReader.ReadLine();
 						}
 					} else {
@@ -682,7 +682,6 @@ namespace nortador.mobookpacker
 			
 			zipOutStream.Close();
 			
-			myAssembly = Assembly.GetExecutingAssembly();
 			Stream inJad = myAssembly.GetManifestResourceStream("MoBook.jad");
 			BufferedStream bsJadManifest = new BufferedStream(inJad);
 			StreamReader jadManifestReader = new StreamReader(bsJadManifest);
@@ -692,8 +691,7 @@ namespace nortador.mobookpacker
 			fsAppFile = new FileStream(jadPath, FileMode.Create);
 			bsAppFile = new BufferedStream(fsAppFile);
 			StreamWriter jadWriter = new StreamWriter(bsAppFile);
-			FileInfo fileInfo = new FileInfo(jarPath);
-			long jarFileLength = fileInfo.Length;
+			long jarFileLength = new FileInfo(jarPath).Length;
 			line = jadManifestReader.ReadLine();
 			bool bookSizeAlreadyWritten = false;
 			// The template is copied only up to its first empty line.
