@@ -449,13 +449,14 @@ namespace nortador.mobookpacker
 					// Each pass rebuilds the part with the current length and adjusts it: down by
 					// 1024 while too big, up by 512 while more than 1024 under the limit. Once it
 					// is within 1024 of the limit, the user picks the exact cut.
-					while (! finished) {
+					// A cut at the end of the text leaves no part to write.
+					while (! finished && startTxtPos < txtLength) {
 						resultFileLength = createMidlet(targetDirPath, bookPath, coverPath, bookName, fileNo, startTxtPos, testTxtLengthBytes);
 						if (resultFileLength > splitSize) {
 							testTxtLengthBytes -= 1024;
 						} else if (resultFileLength + 1024 >= splitSize) {
 							StringBuilder sb = new StringBuilder();
-							BufferedStream txtSkip = new BufferedStream(new FileStream(bookPath, FileMode.Open));
+							BufferedStream txtSkip = new BufferedStream(new FileStream(bookPath, FileMode.Open, FileAccess.Read));
 							this.skip(txtSkip, startTxtPos);
 							int ch = txtSkip.ReadByte();
 							// Bytes are cast straight to char, so the preview maps one byte to one
@@ -470,9 +471,15 @@ namespace nortador.mobookpacker
 							formSplitPosition.SetText(sb.ToString());
 							formSplitPosition.ShowDialog();
 							int pos = formSplitPosition.GetCaretPosition();
+							formSplitPosition.Dispose();
+							// A cut at the start would give an empty part (length 0 means the whole rest),
+							// so the same part is asked for again.
+							if (pos == 0) {
+								continue;
+							}
 							
 							// skip CR+LF
-							txtSkip = new BufferedStream(new FileStream(bookPath, FileMode.Open));
+							txtSkip = new BufferedStream(new FileStream(bookPath, FileMode.Open, FileAccess.Read));
 							this.skip(txtSkip, startTxtPos);
 							ch = txtSkip.ReadByte();
 							int prevCh = -1;
@@ -597,7 +604,7 @@ namespace nortador.mobookpacker
 				ZipEntry emCover = new ZipEntry("cover.png");
 				zipOutStream.PutNextEntry(emCover);
 				
-				bufferIn = new BufferedStream(new FileStream(coverPath, FileMode.Open));
+				bufferIn = new BufferedStream(new FileStream(coverPath, FileMode.Open, FileAccess.Read));
 				chBook = bufferIn.ReadByte();
 				while (chBook != -1) {
 					zipOutStream.WriteByte((byte) chBook);
@@ -611,7 +618,7 @@ namespace nortador.mobookpacker
 			zipOutStream.PutNextEntry(emBook);
 
 			// Plain txt book reading:
-			bufferIn = new BufferedStream(new FileStream(bookPath, FileMode.Open));
+			bufferIn = new BufferedStream(new FileStream(bookPath, FileMode.Open, FileAccess.Read));
 			this.skip(bufferIn, txtStartByte);
 			chBook = bufferIn.ReadByte();
 			int blankCount = 0;

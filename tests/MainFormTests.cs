@@ -18,6 +18,7 @@ namespace nortador.mobookpacker
 		private readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		private readonly MainForm form = new MainForm();
 		private readonly List<string> splitTexts = new List<string>();
+		private int cutsAtStart;
 
 		public MainFormTests()
 		{
@@ -58,8 +59,15 @@ namespace nortador.mobookpacker
 			form.Controls["txtbxCoverImage"].Text = Path.Combine(dir, "cover.png");
 			form.Controls["txtbxBookEncoding"].Text = "UTF-8";
 			Control<CheckBox>("chbSplitJarJadFiles").Checked = false;
+			File.WriteAllText(Path.Combine(dir, "book.txt"), "First  line\r\nsecond    line\r\n");
+			form.Controls["txtbxTxtFile"].Text = Path.Combine(dir, "book.txt");
+			form.Controls["txtbxTargetDir"].Text = dir;
 
-			Assert.Equal(1, Create("book.txt", "First  line\r\nsecond    line\r\n"));
+			// Inputs that another program holds open for reading are read all the same.
+			using (File.OpenRead(Path.Combine(dir, "cover.png")))
+			using (File.OpenRead(Path.Combine(dir, "book.txt"))) {
+				Assert.Equal(1, Press());
+			}
 
 			string jar = Path.Combine(dir, "book.jar");
 			Assert.Contains("MIDlet-Name: book\n", Entry(jar, "META-INF/MANIFEST.MF"));
@@ -87,10 +95,11 @@ namespace nortador.mobookpacker
 		[Fact]
 		public void SplitCutsWhereTheCaretStandsAndKeepsTheWindowUsable()
 		{
-			// Random words compress poorly, so 200 KB of them need several 40 KB jars.
+			// Random words compress poorly, so 127 KB of them need two 40 KB jars. The second comes
+			// within 1 KB of the limit, so its window shows the text up to the end and the cut ends it.
 			Random random = new Random(1);
 			StringBuilder text = new StringBuilder();
-			while (text.Length < 200000) {
+			while (text.Length < 127400) {
 				for (int word = 7; word >= 0; word--) {
 					for (int letter = random.Next(2, 9); letter > 0; letter--) {
 						text.Append((char) ('a' + random.Next(26)));
@@ -100,6 +109,8 @@ namespace nortador.mobookpacker
 			}
 			form.Controls["txtbxBookName"].Text = "part";
 			form.Controls["txtbxMaxJarFileSize"].Text = "40";
+			// A cut at the very start is no cut: the first window must be shown again.
+			cutsAtStart = 1;
 			Create("book.txt", text.ToString());
 
 			Assert.False(File.Exists(Path.Combine(dir, "part.jar")));
@@ -115,8 +126,10 @@ namespace nortador.mobookpacker
 				Assert.Contains("MIDlet-Jar-URL: part" + parts + ".jar", jad);
 				joined.Append(Entry(jar, "book.txt"));
 			}
-			Assert.True(parts >= 3, parts + " parts");
-			Assert.Equal(parts - 1, splitTexts.Count);
+			Assert.Equal(2, parts);
+			// Each part was cut in a window, the first one twice.
+			Assert.Equal(parts + 1, splitTexts.Count);
+			Assert.Equal(splitTexts[0], splitTexts[1]);
 			// The caret stood at the start of the last line the first window showed.
 			string shown = splitTexts[0].Substring(0, splitTexts[0].LastIndexOf('\n'));
 			string lineBeforeCaret = shown.Substring(shown.LastIndexOf('\n') + 1);
@@ -180,7 +193,8 @@ namespace nortador.mobookpacker
 
 		/// <summary>
 		/// Presses "create MIDlet(s)" and answers the windows it opens, as a user would: each split
-		/// window with the caret at the start of its last line, each message box with a close.
+		/// window with the caret at the start of its last line (of its text while cutsAtStart lasts),
+		/// each message box with a close.
 		/// Returns how many message boxes were shown.
 		/// </summary>
 		private int Press()
@@ -201,7 +215,7 @@ namespace nortador.mobookpacker
 					}
 					RichTextBox box = (RichTextBox) open.Controls["rtbTxtFile"];
 					splitTexts.Add(box.Text);
-					box.SelectionStart = box.Text.LastIndexOf('\n') + 1;
+					box.SelectionStart = cutsAtStart-- > 0 ? 0 : box.Text.LastIndexOf('\n') + 1;
 					((Button) open.Controls["btnUseCurrentCaretPosition"]).PerformClick();
 				}
 			};
